@@ -1,0 +1,9 @@
+/// <summary>
+/// None is zero, the default before entering the lobby or game.
+/// </summary>
+public enum GameState
+{
+	None,
+	Lobby,
+	Game,
+}

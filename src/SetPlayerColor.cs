@@ -1,0 +1,19 @@
+using UnityEngine;
+
+public class SetPlayerColor : MonoBehaviour
+{
+public Renderer rendererComp;
+
+public int targetMatIndex;
+
+public void SetColor(Color color)
+{
+    Material[] sharedMaterials = rendererComp.materials;
+
+    Material colorMat = new Material(sharedMaterials[targetMatIndex]);
+
+    colorMat.color = color;
+    sharedMaterials[targetMatIndex] = colorMat;
+    rendererComp.materials = sharedMaterials;
+}
+}
