@@ -4,4 +4,5 @@
 public enum EndGameState {
     Win,
     Dead,
+    Draw,
 }

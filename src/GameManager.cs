@@ -276,7 +276,7 @@ public class GameManager : NetworkBehaviour, IPlayerJoined, IPlayerLeft
                 for (int j = 0; j < brdSize.x; j++)
                 {
                     Tile tileToCheck = LevelManager.instance.board[j][i];
-                    if(tileToCheck.type == TileType.Normal && tileToCheck.CanPlayerEnter())
+                    if(tileToCheck.type == TileType.Empty && tileToCheck.CanPlayerEnter())
                     {
                         viableTile.Add(tileToCheck);
                     }
@@ -626,27 +626,6 @@ public class GameManager : NetworkBehaviour, IPlayerJoined, IPlayerLeft
     #endregion
 }
 
-public struct CreateGameData:INetworkStruct
-{
-    public Vector2 boardSize;
-    public int rngSeed;
-}
-
-public enum GameState
-{
-    Lobby,
-    Game
-}
-
-public enum GameFlowState
-{
-    None,
-    PlayerInput,
-    WaitForInput,
-    WaitForAnim,
-    FinishedGameLoop
-}
-
 [Flags]
 public enum PlayerInputState
 {
@@ -666,9 +645,3 @@ public enum PlayerInputState
     West  = MoveWest  | MoveNorth
 }
 
-public enum EndGameState
-{
-    Win,
-    Dead,
-    Draw
-}
