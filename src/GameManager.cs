@@ -193,7 +193,7 @@ public class GameManager : NetworkBehaviour, IPlayerJoined, IPlayerLeft
     public void SetPlayerInLobby(Player p)
     {
         GameObject obj=lobbyPositionsObj.transform.GetChild(0).gameObject;
-        if(p.id != localPlayer.id)
+        if(p != localPlayer)
         {
             for (int i = 1; i < lobbyPositionsObj.transform.childCount; i++)
             {

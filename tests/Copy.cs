@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -42,7 +43,8 @@ public sealed class Copy : IDisposable
         Send(commands);
         lock (output) output.Clear();
         Send("show " + path);
-        return WaitFor("\n" + Environment.NewLine, 20);
+        string[] lines = WaitFor("\n\n", 20).Split("\n\n")[0].Split('\n');
+        return string.Join("\n", lines.Skip(Array.FindLastIndex(lines, l => !l.StartsWith(' '))));
     }
 
     public string WaitFor(string text, int seconds = 10)
@@ -64,7 +66,8 @@ public sealed class Copy : IDisposable
         return lobby.Substring(lobby.IndexOf("text=\"") + 6, 6);
     }
 
-    public void Join(string code) => Send("click PageMain/JoinRoom", $"type {code}", "click PageJoin/JoinRoom", "wait 0.5", "click Continue", "wait 0.3");
+    /// <summary>Joins the room and returns the pages shown then.</summary>
+    public string Join(string code) => Show("Pages", "click PageMain/JoinRoom", $"type {code}", "click PageJoin/JoinRoom", "wait 0.5", "click Continue", "wait 0.3");
 
     public void Dispose()
     {
