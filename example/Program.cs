@@ -96,6 +96,7 @@ public static class Program
         gameButton.imageComp = playerButton.GetComponent<Image>();
         gameButton.onSprite = new Sprite { name = "ButtonOn" };
         gameButton.offSprite = new Sprite { name = "ButtonOff" };
+        gameButton.imageComp.sprite = gameButton.offSprite;
         gameButton.disabledObj = Hidden(Ui("Disabled", playerButton, 0, 0, 80, 80, typeof(Image)));
 
         Make("MainCamera", scene, typeof(Camera));

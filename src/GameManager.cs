@@ -486,7 +486,7 @@ public class GameManager : NetworkBehaviour, IPlayerJoined, IPlayerLeft
 
         foreach (KeyValuePair<PlayerRef, Player> item in playerRefDict)
         {
-            if(item.Value.state == PlayerState.Game)
+            if(item.Value.playerTile != null)
             {
                 if (item.Value.playerTile != null)
                 {

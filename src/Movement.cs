@@ -53,7 +53,7 @@ public class ActionMove : Action
             if (destination == null)
             {
                 playerData[i].player.activate = false;
-                if (playerData[i].moveType == MoveType.None)
+                if (playerData[i].moveType == MoveType.NotSet)
                 {
                     playerData[i].moveType = MoveType.None;
                 }
@@ -65,7 +65,7 @@ public class ActionMove : Action
             LevelManager.instance.GetTileInDir(destination.player.playerTile, destination.player.facingDir) == playerData[i].player.playerTile)
             {
                 playerData[i].player.activate = false;
-                if (playerData[i].moveType == MoveType.None)
+                if (playerData[i].moveType == MoveType.NotSet)
                 {
                     playerData[i].moveType = MoveType.Fail;
                 }
@@ -101,16 +101,16 @@ public class ActionMove : Action
                     if (i != j)
                     {
                         Tile d2 = playerData[j].destination != null ? playerData[j].destination : playerData[j].player.playerTile;
-                        if (d1 == d2)
+                        if (d1 == d2 && d1 != null)
                         {
                             playerData[i].destination = null;
-                            if (playerData[i].moveType == MoveType.None)
+                            if (playerData[i].moveType == MoveType.NotSet)
                             {
                                 playerData[i].moveType = MoveType.Fail;
                             }
 
                             playerData[j].destination = null;
-                            if (playerData[j].moveType == MoveType.None)
+                            if (playerData[j].moveType == MoveType.NotSet)
                             {
                                 playerData[j].moveType = MoveType.Fail;
                             }
@@ -124,7 +124,7 @@ public class ActionMove : Action
         // Anyone not marked as a failed or skipped move by now moves normally.
         for (int i = 0; i < playerData.Count; i++)
         {
-            if (playerData[i].moveType == MoveType.None)
+            if (playerData[i].moveType == MoveType.NotSet)
             {
                 playerData[i].moveType = MoveType.Move;
             }

@@ -107,7 +107,7 @@ public class Player : NetworkBehaviour
 
     public void MovePlayer(Tile t)
     {
-        if (playerTile != null)
+        if (playerTile != null && playerTile.player == this)
         {
             playerTile.PlayerLeft();
         }

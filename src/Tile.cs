@@ -98,7 +98,7 @@ public class Tile : MonoBehaviour
 
     public void ApplyTileEffect()
     {
-        if (player == null || player.state != PlayerState.Game)
+        if (player == null)
         {
             return;
         }
