@@ -87,7 +87,7 @@ public class RoundTests
         Assert.Equal((2f, 2f), At(p[1]));
         Assert.Equal((4f, 2f), At(p[2]));
         Assert.Equal((6f, 5f), At(p[3]));
-        Assert.Equal(new Vector3(6, 0.1f, 5).ToString(), p[3].transform.position.ToString());
+        Assert.Equal((6f, 0.1f, 5f), (p[3].transform.position.x, p[3].transform.position.y, p[3].transform.position.z));
     }
 
     [Fact(Timeout = 30000)]

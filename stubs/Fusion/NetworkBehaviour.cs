@@ -25,7 +25,6 @@ namespace Fusion
         readonly Dictionary<string, object> state = new Dictionary<string, object>();
         internal bool invoking;
         public NetworkObject Object => GetComponent<NetworkObject>();
-        public NetworkRunner Runner => Object.Runner;
 
         /// <summary>Called on every copy once the object exists there with the host's state.</summary>
         public virtual void Spawned() { }

@@ -10,13 +10,11 @@ namespace Fusion
     {
         public int PlayerId;
         public PlayerRef(int id) { PlayerId = id; }
-        public bool IsNone => PlayerId == 0;
         public bool Equals(PlayerRef other) => PlayerId == other.PlayerId;
         public override bool Equals(object obj) => obj is PlayerRef p && Equals(p);
         public override int GetHashCode() => PlayerId;
         public static bool operator ==(PlayerRef a, PlayerRef b) => a.PlayerId == b.PlayerId;
         public static bool operator !=(PlayerRef a, PlayerRef b) => a.PlayerId != b.PlayerId;
-        public override string ToString() => $"[Player:{PlayerId}]";
     }
 
     /// <summary>A prefab listed in NetworkRunner.Prefabs, which every copy fills in the same order.</summary>

@@ -367,9 +367,7 @@ namespace UnityEngine
     public enum KeyCode
     {
         None,
-        Return,
         Escape,
-        Space,
     }
 
     /// <summary>The console's input device: a click or a key lasts one frame.</summary>
