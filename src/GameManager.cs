@@ -488,10 +488,7 @@ public class GameManager : NetworkBehaviour, IPlayerJoined, IPlayerLeft
         {
             if(item.Value.playerTile != null)
             {
-                if (item.Value.playerTile != null)
-                {
-                    item.Value.playerTile.ApplyTileEffect();
-                }
+                item.Value.playerTile.ApplyTileEffect();
             }
         }
 
