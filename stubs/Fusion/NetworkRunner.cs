@@ -342,24 +342,22 @@ namespace Fusion
         {
             if (!IsServer || !IsRunning)
                 return;
+            MemoryStream state = new MemoryStream();
+            BinaryWriter w = new BinaryWriter(state);
+            w.Write(objects.Count);
+            foreach (NetworkObject obj in objects)
+            {
+                w.Write(obj.Id);
+                foreach (NetworkBehaviour b in obj.behaviours)
+                {
+                    foreach (PropertyInfo prop in Networked(b.GetType()))
+                        Write(w, prop.GetValue(b), prop.PropertyType);
+                }
+            }
             foreach (Peer p in Joined())
             {
-                MemoryStream frame = new MemoryStream();
-                BinaryWriter w = new BinaryWriter(frame);
-                w.Write('F');
-                w.Write(p.events.ToArray());
-                w.Write('E');
-                w.Write(objects.Count);
-                foreach (NetworkObject obj in objects)
-                {
-                    w.Write(obj.Id);
-                    foreach (NetworkBehaviour b in obj.behaviours)
-                    {
-                        foreach (PropertyInfo prop in Networked(b.GetType()))
-                            Write(w, prop.GetValue(b), prop.PropertyType);
-                    }
-                }
-                p.Send(frame.ToArray());
+                p.eventWriter.Write('E');
+                p.Send(new[] { (byte)'F' }.Concat(p.events.ToArray()).Concat(state.ToArray()).ToArray());
                 p.events.SetLength(0);
             }
         }
