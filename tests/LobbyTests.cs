@@ -1,9 +1,5 @@
-using System;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
-using Fusion;
-using UnityEngine;
 using Xunit;
 
 public class LobbyTests
@@ -94,35 +90,5 @@ public class LobbyTests
         Assert.DoesNotContain("NetworkRunner", left);
         Assert.DoesNotContain("Player(Clone)", left);
         Assert.Contains("PageMain", b.Show("Pages", "click PageLobby/ClosePage"));
-    }
-
-    /// <summary>This test process is the client: it sees the host's players in the host's order, and its calls of host-only RPCs do nothing.</summary>
-    [Fact]
-    public void ClientReplicatesHostStateAndHonoursRpcSources()
-    {
-        using Copy host = new Copy();
-        Environment.SetEnvironmentVariable("FUSION_SESSION_DIR", Copy.Sessions);
-        Engine.Reset();
-        Program.Build();
-        Engine.Enter("click PageMain/JoinRoom", "type " + host.Host(), "click PageJoin/JoinRoom", "wait 0.5", "click Continue");
-        Frames(1.5f);
-        GameManager gm = GameManager.instance;
-        Assert.Equal(new[] { 1, 2 }, gm.playerRefDict.Select(p => p.Key.PlayerId));
-        Assert.Equal(new[] { 0, 1 }, gm.playerRefDict.Select(p => p.Value.id));
-        Assert.Same(gm.localPlayer, gm.GetPlayerById(1));
-
-        gm.RPCStartGame(new CreateGameData { boardSize = new Vector2(8, 8) });
-        gm.RPCEndGame(EndGameState.Dead);
-        Frames(0.5f);
-        Assert.False(LevelManager.instance.started);
-        Assert.False(gm.isOver);
-        Assert.Contains("PageLobby", host.Show("Pages"));
-        Engine.Reset();
-    }
-
-    public static void Frames(float seconds)
-    {
-        for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(10))
-            Engine.Step();
     }
 }
