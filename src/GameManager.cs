@@ -569,7 +569,8 @@ public class GameManager : NetworkBehaviour, IPlayerJoined, IPlayerLeft
     {
         isOver = true;
 
-        endGameState = e;
+        // Only the one left standing sees the win; the eliminated players see the dead screen.
+        endGameState = e == EndGameState.Win && localPlayer.state != PlayerState.Game ? EndGameState.Dead : e;
         endGameTmer = 0.0f;
         startLeaveGame = false;
         noActivity = false;

@@ -81,8 +81,8 @@ public async Task<bool> JoinGame(string roomId, GameMode mode)
             var loadingPage = (PageManager.instance.GetPageByName("PageLoadConnection") as PageLoadConnection);
             loadingPage.mustAbort = true;
 
-            ShutdownRunner();
             isBusy = false;
+            ShutdownRunner();
 
             return false;
         }
@@ -92,8 +92,8 @@ public async Task<bool> JoinGame(string roomId, GameMode mode)
         var loadingPage = (PageManager.instance.GetPageByName("PageLoadConnection") as PageLoadConnection);
         loadingPage.mustAbort = true;
 
-        ShutdownRunner();
         isBusy = false;
+        ShutdownRunner();
 
         return false;
     }
@@ -133,8 +133,9 @@ public async void ShutdownRunner()
 
     if (runner.IsRunning)
     {
+        GameObject runnerObj = runner.gameObject;
         await runner.Shutdown();
-        Destroy(runner.gameObject);
+        Destroy(runnerObj);
     }
 
     roomId = "";

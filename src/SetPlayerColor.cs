@@ -8,12 +8,12 @@ public int targetMatIndex;
 
 public void SetColor(Color color)
 {
-    Material[] sharedMaterials = rendererComp.materials;
+    Material[] sharedMaterials = rendererComp.sharedMaterials;
 
     Material colorMat = new Material(sharedMaterials[targetMatIndex]);
 
     colorMat.color = color;
     sharedMaterials[targetMatIndex] = colorMat;
-    rendererComp.materials = sharedMaterials;
+    rendererComp.sharedMaterials = sharedMaterials;
 }
 }

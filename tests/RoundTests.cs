@@ -172,6 +172,16 @@ public class RoundTests
         Round(ActionType.Move, Mask(p));
         Until(() => GameObject.Find("DeadObj") != null);
         Assert.Null(GameObject.Find("WinnerObj"));
+
+        Host(2);
+        p = players;
+        Place(p[0], 0, 3, east);
+        Place(p[1], 2, 3, west);
+        Round(ActionType.Shoot, Mask(p[1]));
+        Until(() => gm.isOver);
+        Engine.Step();
+        Assert.NotNull(GameObject.Find("DeadObj"));
+        Assert.Null(GameObject.Find("WinnerObj"));
         Engine.Reset();
     }
 }

@@ -193,6 +193,8 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public Material[] materials;
+        /// <summary>The stand-in makes no per-renderer copies, so both names hold the same materials.</summary>
+        public Material[] sharedMaterials { get => materials; set => materials = value; }
     }
 
     public class Camera : Component { }
